@@ -782,6 +782,6 @@ public class ScrollView_Control : MonoBehaviour
 
     public void NEW_VALUE_IN_TABLE_REQ()
     {
-        int COUNTER = COM_PORT.REQ_RECIEVED;
+        int COUNTER = COM_PORT.COUNT_REQ;
     }
 }
