@@ -92,6 +92,7 @@ public class Settings_Control : MonoBehaviour
         if (SPEED_dropdown.value == 5) SPEED_STR = "28800";
         if (SPEED_dropdown.value == 6) SPEED_STR = "38400";
         if (SPEED_dropdown.value == 7) SPEED_STR = "57600";
+        if (SPEED_dropdown.value == 8) SPEED_STR = "115200";
 
         STOP_BIT.color = Color_Main;
 
@@ -236,7 +237,7 @@ public class Settings_Control : MonoBehaviour
 
 
         int idValue;
-        // The ID is checked for the range 0..255 but is not written into the frame here.
+        // The ID is checked for the range 0..255 here and written into byte 48 below.
         if(ID_STR == "" || !int.TryParse(ID_STR, out idValue) || idValue < 0 || idValue > 255)
         {
             ID_.GetComponent<RawImage>().color = Color.red;
@@ -319,8 +320,9 @@ public class Settings_Control : MonoBehaviour
         COM_PORT.TX_DATA_COM[46] = array[2];
         COM_PORT.TX_DATA_COM[47] = array[3];
 
-        // Bytes 48..51 stay zero, so the identity block keeps a fixed width of six words.
-        COM_PORT.TX_DATA_COM[48] = 0;
+        // Byte 48 holds the Modbus ID; bytes 49..51 stay zero, so the identity block keeps a fixed
+        // width of six words.
+        COM_PORT.TX_DATA_COM[48] = byte.Parse(ID_STR);
         COM_PORT.TX_DATA_COM[49] = 0;
         COM_PORT.TX_DATA_COM[50] = 0;
         COM_PORT.TX_DATA_COM[51] = 0;

@@ -36,8 +36,8 @@ public class USB_Control : MonoBehaviour
         public Byte CONNECT;
         public Byte ENABLE;
         /// <summary>
-        /// REGS is not set when records are parsed, so the register readers fill only as many
-        /// values as the list already holds.
+        /// One value per register, created as long as the register count when records are parsed;
+        /// the register readers fill only as many values as the list holds.
         /// </summary>
         public List<int> REGS;
     };
@@ -162,7 +162,7 @@ public class USB_Control : MonoBehaviour
         // 32-bit slot.
         MAC = (RX_DATA_COM[28].ToString() + "." + RX_DATA_COM[32].ToString() + "." + RX_DATA_COM[36].ToString() + "." + RX_DATA_COM[40].ToString() + "." + RX_DATA_COM[44].ToString() + "." + RX_DATA_COM[48].ToString()).ToString();
         ID = RX_DATA_COM[48].ToString();
-        REV = (RX_DATA_COM[51].ToString() + "." + RX_DATA_COM[56].ToString() + "." + RX_DATA_COM[60].ToString() + "." + RX_DATA_COM[64].ToString()).ToString();
+        REV = (RX_DATA_COM[52].ToString() + "." + RX_DATA_COM[56].ToString() + "." + RX_DATA_COM[60].ToString() + "." + RX_DATA_COM[64].ToString()).ToString();
         // Fixed-width ASCII fields keep any padding bytes from the device; trailing zero bytes
         // stay in the string.
         Name_Device = Encoding.ASCII.GetString(RX_DATA_COM, 68, 24);
@@ -581,6 +581,7 @@ public class USB_Control : MonoBehaviour
             ARRAY_REQ[i].CONNECT = (byte)(RX_DATA_COM[i * 16 + 12]);
             ARRAY_REQ[i].ENABLE = (byte)(RX_DATA_COM[i * 16 + 13]);
             ARRAY_REQ[i].CLEAR_BUFF = ((RX_DATA_COM[i * 16 + 15]) << 8) + RX_DATA_COM[i * 16 + 14];
+            ARRAY_REQ[i].REGS = new List<int>(new int[ARRAY_REQ[i].NUMBER_REG]);
         }
         REQ_RECIEVED = true;
         NEED_REQ = false;
@@ -673,9 +674,7 @@ public class USB_Control : MonoBehaviour
         catch
         {
             Debug.Log(portname + " ERROR, NOT OPEN");
-            // Advances the shared port index even on failure; the search loop increments it again
-            // after closing, so the port that follows is skipped.
-            i_count++;
+            // The search loop advances the shared port index after closing.
             return null;
 
         }
