@@ -153,8 +153,8 @@ public class ScrollView_Control : MonoBehaviour
         {
             int ADR_MEM = int.Parse(REQ.transform.GetChild(9).transform.GetChild(0).GetComponent<Text>().text);
 
-            // Labels are touched only after the driver has stored at least one value for this
-            // request.
+            // Labels are touched only once the driver has made this request's value list, when it
+            // read the table.
             if (COM_PORT.ARRAY_REQ[i].REGS.Count != 0)
             {
                 int COUNTER = 0;
