@@ -168,13 +168,14 @@ public class Host
         }
         catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentOutOfRangeException || e is FormatException || e is NullReferenceException)
         {
+            return "? " + line + " (" + e.Message + ")\n";
         }
         return "? " + line + "\n" + HELP + "\n";
     }
 
     private string Click(string button)
     {
-        GameObject obj = (CANVAS.transform.Find("BUTTON_" + button) ?? throw new FormatException()).gameObject;
+        GameObject obj = (CANVAS.transform.Find("BUTTON_" + button) ?? throw new FormatException("no button " + button)).gameObject;
         if (!obj.activeInHierarchy)
             return "BUTTON_" + button + " is hidden\n";
         switch (button)
@@ -221,7 +222,7 @@ public class Host
         else if (dropdown.options.Any(o => o.text == value))
             dropdown.value = dropdown.options.FindIndex(o => o.text == value);
         else
-            throw new FormatException();
+            throw new FormatException("no option " + value);
     }
 
     /// <summary>A field's text, or the dropdown's picked option, marked when it is painted red.</summary>
