@@ -3,7 +3,6 @@
 // the clicks and typing that the Unity UI would deliver. See README.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
