@@ -1,5 +1,5 @@
 // Stand-in for the gateway device (not its firmware): a console program that answers the serial
-// protocol of USB_Control (see PROJECT.md) on its standard input and output. It keeps the settings
+// protocol of USB_Control (see README) on its standard input and output. It keeps the settings
 // block and the request table that it is sent, and starts with plausible settings and two requests.
 // No slaves exist behind it: register j of a request reads as its first register + j, a coil or
 // discrete input j as the low bit of that, every request answers state 1 and connect 1, and the

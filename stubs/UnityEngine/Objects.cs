@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (not Unity's code): the scene objects and components that src/
-// uses, behaving as PROJECT.md says Unity does. See README.
+// uses, behaving as the README says Unity does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
