@@ -240,6 +240,11 @@ public class Interface_Control : MonoBehaviour
         else
         { BUTTON_SEARCH.SetActive(true); }
 
+        if (LOCK_BTN_EXPORT)
+        { BUTTON_EXPORT.SetActive(false); }
+        else
+        { BUTTON_EXPORT.SetActive(true); }
+
         if (LOCK_BTN_SAVE_REQUESTS)
         { BUTTON_SAVE_REQUESTS.SetActive(false); }
         else
@@ -389,13 +394,13 @@ public class Interface_Control : MonoBehaviour
 
             await Task.Delay(1000);
             INFO_POPUP.SetActive(false);
-            System.Threading.Thread.Sleep(2000);
+            await Task.Delay(2000);
             // This asks for the stored table to be read back.
             COM_PORT.NEED_REQ = true;
             INFO_POPUP.SetActive(false);
         }
 
-        if (state_save_req == "NOT_ANSWER" || state_save_req == "ERROR")
+        if (state_save_req == "NOT_ANSWER" || state_save_req == "ERROR" || state_save_req == "NOT_READY")
         {
             INFO_POPUP_TEXT.text = "Ошибка записи запросов";
             await Task.Delay(1000);

@@ -46,11 +46,10 @@ public class ScrollView_Control : MonoBehaviour
         content_transform = content.transform;
         scrollview_transform = scrollview.transform;
 
-        // Start resets the allocation counters to 8192 and 12288, but Update_MEM resets them to
-        // 45000 and 46000 at the end of every frame, so only the first frame's addresses start
-        // from these values.
-        DATA_INPUT = 8192;
-        DATA_OUTPUT = 12288;
+        // Start sets the allocation counters to the same bases that Update_MEM restores at the end
+        // of every frame, so the first frame's addresses match the later ones.
+        DATA_INPUT = 45000;
+        DATA_OUTPUT = 46000;
         COUNT_REG_INPUT = 0;
         COUNT_REG_OUTPUT = 0;
     }
@@ -72,11 +71,6 @@ public class ScrollView_Control : MonoBehaviour
 
         int ADR_MEM = int.Parse(REQ.transform.GetChild(9).transform.GetChild(0).GetComponent<Text>().text);
 
-        // Options are built only once per row; later calls leave an already filled dropdown
-        // untouched, so a changed register count does not rebuild the list.
-        if (DropDown_REGS.options.Count > 0)
-            return;
-
         switch (FC)
         {
             case 1:
@@ -86,13 +80,17 @@ public class ScrollView_Control : MonoBehaviour
                 {
                     // Bit functions pack 16 bits per word, so the count is rounded up to whole
                     // words. Example: 20 bits gives 20/16+1 = 2 entries, 32 bits gives exactly 2.
-                    // The second test then runs on the already reduced count and divides again
-                    // only when that result happens to be a multiple of 16.
                     if (COUNT_REG % 16 >= 1) { COUNT_REG = ((COUNT_REG / 16) + 1); }
-                    if ((COUNT_REG % 16) == 0) { COUNT_REG /= 16; }
+                    else if ((COUNT_REG % 16) == 0) { COUNT_REG /= 16; }
                 }
                 break;
         }
+
+        // A filled list is left as it is while its length and first address still match the row;
+        // a changed register count or function code rebuilds it.
+        if (DropDown_REGS.options.Count == COUNT_REG && (COUNT_REG == 0 || DropDown_REGS.options[0].text.StartsWith(ADR_MEM.ToString())))
+            return;
+        DropDown_REGS.options.Clear();
 
         int COUNTER = 0;
 
@@ -201,7 +199,7 @@ public class ScrollView_Control : MonoBehaviour
                             // This uses the same round-up to 16-bit words as CREATE_REGS_FIELDS,
                             // so both methods index the same number of entries.
                             if (COUNT_REG % 16 >= 1) { COUNT_REG = (COUNT_REG / 16 + 1); }
-                            if ((COUNT_REG % 16) == 0) { COUNT_REG /= 16; }
+                            else if ((COUNT_REG % 16) == 0) { COUNT_REG /= 16; }
 
                             for (int j = 0; j < COUNT_REG; j++)
                             {
@@ -337,12 +335,13 @@ public class ScrollView_Control : MonoBehaviour
 
             InputField INPUTFIELD_COUNT_REG = REQ.transform.Find("COUNT_REG").gameObject.transform.Find("INPUTFIELD_COUNT_REG").GetComponent<InputField>();
 
-            // break, not continue: the first row with an empty count or no function code stops
-            // allocation for all rows below it for this frame.
+            // break, not continue: the first row with an empty or unreadable count or no function
+            // code stops allocation for all rows below it for this frame.
             if (INPUTFIELD_COUNT_REG.text == "" || DROPDOWN_FC.value == 0)
                 break;
 
-            COUNT_REG = int.Parse(INPUTFIELD_COUNT_REG.text.ToString());
+            if (!int.TryParse(INPUTFIELD_COUNT_REG.text.ToString(), out COUNT_REG))
+                break;
 
 
             Text INPUTTEXT_ADR_MEM = REQ.transform.Find("ADR_MEM").gameObject.transform.Find("INPUTFIELD_ADR_MEM").GetComponent<Text>();

@@ -124,7 +124,7 @@ public class USB_Control : MonoBehaviour
         int i = 0;
         // At least 128 bytes must be buffered before the read, since the parsed fields reach byte
         // 125; about 1000 one-millisecond sleeps pass before the port is dropped.
-        while (stream_COM.BytesToRead < 128)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 128)
         {
             Thread.Sleep(1);
 
@@ -195,7 +195,7 @@ public class USB_Control : MonoBehaviour
         string REQ;
         //БАЙТ-ОТВЕТ?
         int i = 0;
-        while (stream_COM.BytesToRead < 5)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 5)
         {
             Thread.Sleep(100);
             if (i > 10)
@@ -253,7 +253,7 @@ public class USB_Control : MonoBehaviour
         string REQ = null;
         //БАЙТ-ОТВЕТ?
         int i = 0;
-        while (stream_COM.BytesToRead < 15)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 15)
         {
             Thread.Sleep(100);
             if (i > 30)
@@ -314,7 +314,7 @@ public class USB_Control : MonoBehaviour
         string REQ;
         //БАЙТ-ОТВЕТ?
         int i = 0;
-        while (stream_COM.BytesToRead < 5)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 5)
         {
             Thread.Sleep(100);
             if (i > 10)
@@ -356,7 +356,7 @@ public class USB_Control : MonoBehaviour
     /// <summary>
     /// Sends the count byte and then one 16-byte record per entry. Each record except the last must
     /// be answered with "READY", and the last with "REQ_RECORDED". A count of zero sends a clear
-    /// command instead and reports success without waiting for a reply.
+    /// command instead and reports success without waiting for a reply, unless that write failed.
     /// </summary>
     public string WRITE_REQUESTS(int NUMBER_REQ)
     {
@@ -372,7 +372,7 @@ public class USB_Control : MonoBehaviour
         {
             Send_Msg(0, "CLEAR_REQUESTS");
             Stream_Busy = false;
-            return "REQ_RECORDED";
+            return stream_COM.IsOpen ? "REQ_RECORDED" : "ERROR";
         }
         // The count goes out as a single byte, so only values 0 to 255 arrive unchanged.
         TX_DATA_COM[0] = (byte)NUMBER_REQ;
@@ -409,7 +409,7 @@ public class USB_Control : MonoBehaviour
             if ((NUMBER_REQ - i) > 1)
             {
                 int cntr = 0;
-                while (stream_COM.BytesToRead < 5)
+                while (stream_COM.IsOpen && stream_COM.BytesToRead < 5)
                 {
                     Thread.Sleep(100);
                     if (cntr > 10)
@@ -426,7 +426,7 @@ public class USB_Control : MonoBehaviour
             else
             {
                 int cntr = 0;
-                while (stream_COM.BytesToRead < 12)
+                while (stream_COM.IsOpen && stream_COM.BytesToRead < 12)
                 {
 
                     Thread.Sleep(100);
@@ -457,8 +457,7 @@ public class USB_Control : MonoBehaviour
                 REQ = Encoding.ASCII.GetString(RX_DATA_COM, 0, 5);
                 if (REQ != "READY")
                 {
-                    
-                    // Returns with the port still marked busy.
+                    Stream_Busy = false;
                     return "NOT_READY";
                 }
             }
@@ -498,7 +497,7 @@ public class USB_Control : MonoBehaviour
         Send_Msg(0, "GET_REQUESTS");
         //БАЙТ-ОТВЕТ
         int i = 0;
-        while (stream_COM.BytesToRead < 1)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 1)
         {
             Thread.Sleep(1);
 
@@ -513,7 +512,8 @@ public class USB_Control : MonoBehaviour
         }
         try
         {
-            stream_COM.Read(RX_DATA_COM, 0, 512);
+            // The count byte alone, so that records which came with it stay for the read below.
+            stream_COM.Read(RX_DATA_COM, 0, 1);
         }
         catch
         {
@@ -706,7 +706,7 @@ public class USB_Control : MonoBehaviour
 
         //ПРОВЕРОЧКА_НАЛИЧИЯ_ОТВЕТА_(СИНХРОНИЗИРОВАНО)
         int i = 0;
-        while (stream_COM.BytesToRead < 9)
+        while (stream_COM.IsOpen && stream_COM.BytesToRead < 9)
         {
             Thread.Sleep(1);
 
@@ -749,7 +749,8 @@ public class USB_Control : MonoBehaviour
     }
     /// <summary>
     /// A positive N_byte sends that many raw bytes from TX_DATA_COM; zero sends TX_str as ASCII. A
-    /// write failure closes the port and marks the link "NOT".
+    /// write failure closes the port and marks the link "NOT"; the caller's wait then ends at the
+    /// closed port, and its read fails into its own error path.
     /// </summary>
     public void Send_Msg(int N_byte, string TX_str)
     {
@@ -812,7 +813,7 @@ public class USB_Control : MonoBehaviour
 
             //ПРОВЕРОЧКА_НАЛИЧИЯ_ОТВЕТА
             int i = 0;
-            while (stream_COM.BytesToRead < 9)
+            while (stream_COM.IsOpen && stream_COM.BytesToRead < 9)
             {
                 // Awaits instead of sleeping so that the main thread keeps running, while
                 // Stream_Busy still holds the port.
@@ -908,7 +909,7 @@ public class USB_Control : MonoBehaviour
 
             //ПРОВЕРОЧКА_НАЛИЧИЯ_ОТВЕТА
             int i = 0;
-            while (stream_COM.BytesToRead < 1)
+            while (stream_COM.IsOpen && stream_COM.BytesToRead < 1)
             {
                 await Task.Delay(1);
 
@@ -923,7 +924,9 @@ public class USB_Control : MonoBehaviour
             }
             try
             {
-                stream_COM.Read(RX_DATA_COM, 0, 2048);
+                // The two count bytes alone, so that data which came with them stays for the
+                // read below.
+                stream_COM.Read(RX_DATA_COM, 0, 2);
             }
             catch
             {
@@ -942,9 +945,9 @@ public class USB_Control : MonoBehaviour
                 return;
             }
             i = 0;
-            // With count N the loop waits for 2N-1 bytes; the second read then overwrites the
+            // With count N the loop waits for all 2N bytes; the second read then overwrites the
             // buffer from offset 0.
-            while (stream_COM.BytesToRead < ((NUM_INPUT_REG * 2) - 1))
+            while (stream_COM.BytesToRead < (NUM_INPUT_REG * 2))
             {
                 await Task.Delay(1);
 
@@ -1037,7 +1040,7 @@ public class USB_Control : MonoBehaviour
 
             //ПРОВЕРОЧКА_НАЛИЧИЯ_ОТВЕТА
             int i = 0;
-            while (stream_COM.BytesToRead < 1)
+            while (stream_COM.IsOpen && stream_COM.BytesToRead < 1)
             {
                 await Task.Delay(1);
 
@@ -1051,7 +1054,9 @@ public class USB_Control : MonoBehaviour
             }
             try
             {
-                stream_COM.Read(RX_DATA_COM, 0, 2048);
+                // The two count bytes alone, so that data which came with them stays for the
+                // read below.
+                stream_COM.Read(RX_DATA_COM, 0, 2);
             }
             catch
             {
@@ -1070,7 +1075,7 @@ public class USB_Control : MonoBehaviour
                 return;
             }
             i = 0;
-            while (stream_COM.BytesToRead < ((NUM_OUTPUT_REG * 2) - 1))
+            while (stream_COM.BytesToRead < (NUM_OUTPUT_REG * 2))
             {
                 await Task.Delay(1);
 
@@ -1134,7 +1139,7 @@ public class USB_Control : MonoBehaviour
             }
             flag_regs = true;
             Stream_Busy = false;
-            Debug.Log(NUM_INPUT_REG);
+            Debug.Log(NUM_OUTPUT_REG);
         }
     }
 }

@@ -4,9 +4,11 @@
 # that SerialPort.GetPortNames lists the port as it lists a real adapter. /dev/ttyS0, this machine's
 # console, is never listed there. Needs root. See README.
 #   usb.sh run device|silent|none COMMAND...   runs COMMAND with that on /dev/ttyUSB0
-#   usb.sh plug device|silent|broken [PORT]     inside run: attaches the gateway stand-in (built first
-#                                               if it is not), a device that never answers, or a
-#                                               port that fails to open
+#   usb.sh plug device|silent|broken [PORT] [PAUSE_MS]
+#                                               inside run: attaches the gateway stand-in (built first
+#                                               if it is not; PAUSE_MS its pause between a count and
+#                                               the data), a device that never answers, or a port
+#                                               that fails to open
 #   usb.sh unplug [PORT]                        inside run: detaches it; PORT is ttyUSB0 unless given
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
@@ -29,7 +31,7 @@ plug)
     mkdir -p "/sys/class/tty/$port/device/tty"
     case "$2" in
     device) ls "$here"/Gateway/bin/*/net10.0/Gateway.dll >/dev/null 2>&1 || dotnet build "$here/Gateway" -nologo -v q >&2
-            device="dotnet $(ls "$here"/Gateway/bin/*/net10.0/Gateway.dll | head -n 1)" ;;
+            device="dotnet $(ls "$here"/Gateway/bin/*/net10.0/Gateway.dll | head -n 1)${4:+ $4}" ;;
     silent) device="sleep infinity" ;;
     broken) ln -sfn /dev/null "/dev/$port"; echo 0 > "$state/$port"; exit 0 ;;
     esac

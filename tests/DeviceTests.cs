@@ -30,7 +30,7 @@ public class DeviceTests : IDisposable
     {
         host = new Host();
         host.Do("wait 0.05");
-        Assert.Contains("Buttons: SEARCH EXPORT MANUAL\n", host.Screen());
+        Assert.Contains("Buttons: SEARCH MANUAL\n", host.Screen());
         Usb("plug device");
         host.Do("click SEARCH");
         string screen = Until(host, "State: Подключено");
@@ -146,8 +146,7 @@ public class DeviceTests : IDisposable
         host.Do("wait 0.05");
         host.Do("click SAVE_REQUESTS");
         Until(host, "Popup: Запросы успешно записаны");
-        Until(host, () => !host.UI.INFO_POPUP.activeSelf && !host.COM_PORT.NEED_REQ);
-        Assert.True(host.COM_PORT.REQ_TABLE_EMPTY);
+        Until(host, () => host.COM_PORT.REQ_TABLE_EMPTY && !host.COM_PORT.NEED_REQ);
         Assert.Equal(0, host.CONTENT.transform.childCount);
     }
 
@@ -158,7 +157,8 @@ public class DeviceTests : IDisposable
         Connect();
         Assert.Contains("| Ошибок нет |", Until(host, "*2 ADR=2 "));
         Usb("unplug");
-        Assert.Contains("Buttons: SEARCH EXPORT MANUAL\n", Until(host, "State: Нет соединения"));
+        Assert.Contains("Buttons: SEARCH MANUAL\n", Until(host, "State: Нет соединения"));
+        Assert.False(host.COM_PORT.Stream_Busy);
     }
 
     [Fact]
@@ -168,5 +168,20 @@ public class DeviceTests : IDisposable
         Connect();
         Until(host, "| ADR_MEM=45000 | 45000 = 100; 45001 = 101; 45002 = 102; 45003 = 103\n", 20);
         Until(host, "| ADR_MEM=45004 | 45004 = 43690; 45005 = 10\n", 20);
+    }
+
+    [Fact]
+    public void Data_that_comes_with_its_count_is_read_in_place()
+    {
+        host = new Host();
+        Usb("plug device ttyUSB0 0");
+        host.Do("click SEARCH");
+        Until(host, "| ADR_MEM=45000 | 45000 = 100; 45001 = 101; 45002 = 102; 45003 = 103\n", 20);
+        host.Do("click ADD_REQ");
+        host.Do("wait 0.05");
+        foreach (string field in new[] { "ADR 5", "FC 16", "ADR_FR 300", "COUNT_REG 3", "COUNT_ATTEMPT 2", "TIMEOUT 1000", "ACTION_CONNECT 1" })
+            host.Do("row 3 " + field);
+        host.Do("click SAVE_REQUESTS");
+        Until(host, "| ADR_MEM=46000 | 46000 = 300; 46001 = 301; 46002 = 302\n", 25);
     }
 }

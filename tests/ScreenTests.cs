@@ -78,6 +78,13 @@ public class ScreenTests
         Assert.Contains("ADR_MEM=45000 | 45000->; 45001->; 45002->; 45003->; 45004->; 45005->; 45006->; 45007->; 45008->; 45009->\n", screen);
         Assert.Contains("ADR_MEM=45010 | 45010->; 45011->; 45012->; 45013->; 45014->\n", screen);
         Assert.Contains("ADR_MEM=46000 | 46000->; 46001->\n", screen);
+        Row(1, "3", 2);
+        host.Do("row 3 FC 15");
+        host.Do("wait 0.05");
+        screen = host.Screen();
+        Assert.Contains("ADR_MEM=45000 | 45000->; 45001->\n", screen);
+        Assert.Contains("ADR_MEM=45002 | 45002->; 45003->; 45004->; 45005->; 45006->\n", screen);
+        Assert.Contains("ADR_MEM=46000 | 46000->\n", screen);
     }
 
     [Fact]
@@ -108,6 +115,10 @@ public class ScreenTests
         host.Do("wait 0.05");
         Assert.Contains("ADR_MEM=45000 | 45000->", host.Screen());
         Assert.Contains("COUNT_REG=2 COUNT_ATTEMPT= TIMEOUT= ACTION_CONNECT= |  | ADR_MEM= | \n", host.Screen());
+        host.Do("row 2 FC 3");
+        host.Do("row 2 COUNT_REG -");
+        host.Do("wait 0.05");
+        Assert.Contains("COUNT_REG=4 COUNT_ATTEMPT= TIMEOUT= ACTION_CONNECT= |  | ADR_MEM=45000 |", host.Screen());
     }
 
     [Fact]

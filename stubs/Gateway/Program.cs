@@ -3,7 +3,8 @@
 // block and the request table that it is sent, and starts with plausible settings and two requests.
 // No slaves exist behind it: register j of a request reads as its first register + j, a coil or
 // discrete input j as the low bit of that, every request answers state 1 and connect 1, and the
-// polled number steps through the table at each "ONLINE?". See README.
+// polled number steps through the table at each "ONLINE?". The pause between a count and the data
+// that follows it is 250 ms, or the milliseconds given as the one argument. See README.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +18,7 @@ static class Gateway
     static readonly Stream output = Console.OpenStandardOutput();
     static readonly string[] COMMANDS = { "ONLINE?", "GET_SETTINGS", "GET_REQUESTS", "WRITE_SETTINGS", "WRITE_REQUESTS", "WATCHING_INPUT_REG", "WATCHING_OUTPUT_REG" };
     const string CLEAR = "CLEAR_REQUESTS";
-    const int PAUSE_MS = 250;
+    static int PAUSE_MS = 250;
 
     static byte[] settings = new byte[128];
     static List<byte[]> table = new List<byte[]> { Record(1, 3, 100, 4), Record(2, 1, 0, 20) };
@@ -33,8 +34,10 @@ static class Gateway
         BitConverter.GetBytes(value).CopyTo(settings, offset);
     }
 
-    static void Main()
+    static void Main(string[] args)
     {
+        if (args.Length > 0)
+            PAUSE_MS = int.Parse(args[0]);
         Put(0, 0xC0A8010A);                       // 192.168.1.10, first octet in byte 3
         Put(4, 0xFFFFFF00);                       // 255.255.255.0
         Put(8, 0xC0A80101);                       // 192.168.1.1
