@@ -25,6 +25,15 @@ public class DeviceTests : IDisposable
         return Until(host, "2 ADR=2 ");
     }
 
+    /// <summary>Adds row 3, FC 16 registers 300..302 of slave 5, after the device's two rows.</summary>
+    private void AddOutputRow()
+    {
+        host.Do("click ADD_REQ");
+        host.Do("wait 0.05");
+        foreach (string field in new[] { "ADR 5", "FC 16", "ADR_FR 300", "COUNT_REG 3", "COUNT_ATTEMPT 2", "TIMEOUT 1000", "ACTION_CONNECT 1" })
+            host.Do("row 3 " + field);
+    }
+
     [Fact]
     public void Search_finds_the_device_and_shows_the_buttons_of_a_link()
     {
@@ -111,10 +120,7 @@ public class DeviceTests : IDisposable
     {
         host = new Host();
         Connect();
-        host.Do("click ADD_REQ");
-        host.Do("wait 0.05");
-        foreach (string field in new[] { "ADR 5", "FC 16", "ADR_FR 300", "COUNT_REG 3", "COUNT_ATTEMPT 2", "TIMEOUT 1000", "ACTION_CONNECT 1" })
-            host.Do("row 3 " + field);
+        AddOutputRow();
         host.Do("delete 1");
         host.Do("click SAVE_REQUESTS");
         Until(host, "Popup: Запросы успешно записаны");
@@ -177,10 +183,7 @@ public class DeviceTests : IDisposable
         Usb("plug device ttyUSB0 0");
         host.Do("click SEARCH");
         Until(host, "| ADR_MEM=45000 | 45000 = 100; 45001 = 101; 45002 = 102; 45003 = 103\n", 20);
-        host.Do("click ADD_REQ");
-        host.Do("wait 0.05");
-        foreach (string field in new[] { "ADR 5", "FC 16", "ADR_FR 300", "COUNT_REG 3", "COUNT_ATTEMPT 2", "TIMEOUT 1000", "ACTION_CONNECT 1" })
-            host.Do("row 3 " + field);
+        AddOutputRow();
         host.Do("click SAVE_REQUESTS");
         Until(host, "| ADR_MEM=46000 | 46000 = 300; 46001 = 301; 46002 = 302\n", 25);
     }
