@@ -1,10 +1,5 @@
-using System.IO.Ports;
-using UnityEngine.SceneManagement;
-using System;
 using UnityEngine.UI;
-using System.ComponentModel.Design.Serialization;
 using System.Threading.Tasks;
-using System.Linq.Expressions;
 using UnityEngine;
 
 

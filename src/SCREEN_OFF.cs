@@ -1,5 +1,3 @@
-using System.IO.Ports;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine;
 public class SCREEN_OFF : MonoBehaviour

@@ -1,10 +1,6 @@
 using System;
-using System.Text;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.UIElements;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 
 public class Settings_Control : MonoBehaviour
 {

@@ -64,11 +64,3 @@ namespace UnityEngine.UI
         }
     }
 }
-
-// Settings_Control's using needs the namespace to exist, and a namespace exists through a type.
-namespace UnityEngine.UIElements
-{
-    internal static class Namespace
-    {
-    }
-}
