@@ -142,31 +142,31 @@ public class Settings_Control : MonoBehaviour
         if (PERIOD_dropdown.value == 8) PERIOD_STR = "2000";
         if (PERIOD_dropdown.value == 9) PERIOD_STR = "3000";
 
-        byte[] array = new byte[4];
-        char[] array2;
+        byte[] array;
+        char[] chars;
 
 
 
         try
         {
-            string[] array3 = new string[10];
+            string[] octets;
             try
             {
-                array3 = IP_STR.Split('.');
-                COM_PORT.TX_DATA_COM[0] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[1] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[2] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[3] = byte.Parse(array3[0]);
+                octets = IP_STR.Split('.');
+                COM_PORT.TX_DATA_COM[0] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[1] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[2] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[3] = byte.Parse(octets[0]);
             }
             catch
             {
                 // Some keyboards offer a comma in place of a dot, so "192,168,1,10" is accepted
                 // with the same byte order.
-                array3 = IP_STR.Split(',');
-                COM_PORT.TX_DATA_COM[0] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[1] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[2] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[3] = byte.Parse(array3[0]);
+                octets = IP_STR.Split(',');
+                COM_PORT.TX_DATA_COM[0] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[1] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[2] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[3] = byte.Parse(octets[0]);
             }
             IP_.GetComponent<RawImage>().color = Color_Main;
         }
@@ -178,22 +178,22 @@ public class Settings_Control : MonoBehaviour
 
         try
         {
-            string[] array3 = new string[10];
+            string[] octets;
             try
             {
-                array3 = MASK_STR.Split('.');
-                COM_PORT.TX_DATA_COM[4] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[5] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[6] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[7] = byte.Parse(array3[0]);
+                octets = MASK_STR.Split('.');
+                COM_PORT.TX_DATA_COM[4] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[5] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[6] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[7] = byte.Parse(octets[0]);
             }
             catch
             {
-                array3 = MASK_STR.Split(',');
-                COM_PORT.TX_DATA_COM[4] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[5] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[6] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[7] = byte.Parse(array3[0]);
+                octets = MASK_STR.Split(',');
+                COM_PORT.TX_DATA_COM[4] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[5] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[6] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[7] = byte.Parse(octets[0]);
             }
             MASK_.GetComponent<RawImage>().color = Color_Main;
         }
@@ -205,22 +205,22 @@ public class Settings_Control : MonoBehaviour
 
         try
         {
-            string[] array3 = new string[10];
+            string[] octets;
             try
             {
-                array3 = GATEWAY_STR.Split('.');
-                COM_PORT.TX_DATA_COM[8] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[9] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[10] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[11] = byte.Parse(array3[0]);
+                octets = GATEWAY_STR.Split('.');
+                COM_PORT.TX_DATA_COM[8] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[9] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[10] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[11] = byte.Parse(octets[0]);
             }
             catch
             {
-                array3 = GATEWAY_STR.Split(',');
-                COM_PORT.TX_DATA_COM[8] = byte.Parse(array3[3]);
-                COM_PORT.TX_DATA_COM[9] = byte.Parse(array3[2]);
-                COM_PORT.TX_DATA_COM[10] = byte.Parse(array3[1]);
-                COM_PORT.TX_DATA_COM[11] = byte.Parse(array3[0]);
+                octets = GATEWAY_STR.Split(',');
+                COM_PORT.TX_DATA_COM[8] = byte.Parse(octets[3]);
+                COM_PORT.TX_DATA_COM[9] = byte.Parse(octets[2]);
+                COM_PORT.TX_DATA_COM[10] = byte.Parse(octets[1]);
+                COM_PORT.TX_DATA_COM[11] = byte.Parse(octets[0]);
             }
             GATEWAY_.GetComponent<RawImage>().color = Color_Main;
         }
@@ -280,37 +280,37 @@ public class Settings_Control : MonoBehaviour
         COM_PORT.TX_DATA_COM[26] = array[2];
         COM_PORT.TX_DATA_COM[27] = array[3];
 
-        string[] array4;
+        string[] parts;
 
 
         // MAC must split on dots into at least five decimal parts, each fitting a uint. Each part
         // takes four bytes, from 28 to 47.
-        array4 = COM_PORT.MAC.Split('.');
-        array = BitConverter.GetBytes(uint.Parse(array4[0]));
+        parts = COM_PORT.MAC.Split('.');
+        array = BitConverter.GetBytes(uint.Parse(parts[0]));
         COM_PORT.TX_DATA_COM[28] = array[0];
         COM_PORT.TX_DATA_COM[29] = array[1];
         COM_PORT.TX_DATA_COM[30] = array[2];
         COM_PORT.TX_DATA_COM[31] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[1]));
+        array = BitConverter.GetBytes(uint.Parse(parts[1]));
         COM_PORT.TX_DATA_COM[32] = array[0];
         COM_PORT.TX_DATA_COM[33] = array[1];
         COM_PORT.TX_DATA_COM[34] = array[2];
         COM_PORT.TX_DATA_COM[35] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[2]));
+        array = BitConverter.GetBytes(uint.Parse(parts[2]));
         COM_PORT.TX_DATA_COM[36] = array[0];
         COM_PORT.TX_DATA_COM[37] = array[1];
         COM_PORT.TX_DATA_COM[38] = array[2];
         COM_PORT.TX_DATA_COM[39] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[3]));
+        array = BitConverter.GetBytes(uint.Parse(parts[3]));
         COM_PORT.TX_DATA_COM[40] = array[0];
         COM_PORT.TX_DATA_COM[41] = array[1];
         COM_PORT.TX_DATA_COM[42] = array[2];
         COM_PORT.TX_DATA_COM[43] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[4]));
+        array = BitConverter.GetBytes(uint.Parse(parts[4]));
         COM_PORT.TX_DATA_COM[44] = array[0];
         COM_PORT.TX_DATA_COM[45] = array[1];
         COM_PORT.TX_DATA_COM[46] = array[2];
@@ -325,26 +325,26 @@ public class Settings_Control : MonoBehaviour
 
 
         // REV needs at least four dot-separated decimal parts, stored at bytes 52..67.
-        array4 = COM_PORT.REV.Split('.');
-        array = BitConverter.GetBytes(uint.Parse(array4[0]));
+        parts = COM_PORT.REV.Split('.');
+        array = BitConverter.GetBytes(uint.Parse(parts[0]));
         COM_PORT.TX_DATA_COM[52] = array[0];
         COM_PORT.TX_DATA_COM[53] = array[1];
         COM_PORT.TX_DATA_COM[54] = array[2];
         COM_PORT.TX_DATA_COM[55] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[1]));
+        array = BitConverter.GetBytes(uint.Parse(parts[1]));
         COM_PORT.TX_DATA_COM[56] = array[0];
         COM_PORT.TX_DATA_COM[57] = array[1];
         COM_PORT.TX_DATA_COM[58] = array[2];
         COM_PORT.TX_DATA_COM[59] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[2]));
+        array = BitConverter.GetBytes(uint.Parse(parts[2]));
         COM_PORT.TX_DATA_COM[60] = array[0];
         COM_PORT.TX_DATA_COM[61] = array[1];
         COM_PORT.TX_DATA_COM[62] = array[2];
         COM_PORT.TX_DATA_COM[63] = array[3];
 
-        array = BitConverter.GetBytes(uint.Parse(array4[3]));
+        array = BitConverter.GetBytes(uint.Parse(parts[3]));
         COM_PORT.TX_DATA_COM[64] = array[0];
         COM_PORT.TX_DATA_COM[65] = array[1];
         COM_PORT.TX_DATA_COM[66] = array[2];
@@ -354,93 +354,93 @@ public class Settings_Control : MonoBehaviour
         // Exactly the first 24 characters of the name are sent, at bytes 68..91. A shorter string
         // throws here. Casting each char to byte keeps only its low 8 bits, so characters outside
         // Latin-1 are changed.
-        array2 = COM_PORT.Name_Device.ToCharArray();
-        COM_PORT.TX_DATA_COM[68] = (byte)array2[0];
-        COM_PORT.TX_DATA_COM[69] = (byte)array2[1];
-        COM_PORT.TX_DATA_COM[70] = (byte)array2[2];
-        COM_PORT.TX_DATA_COM[71] = (byte)array2[3];
+        chars = COM_PORT.Name_Device.ToCharArray();
+        COM_PORT.TX_DATA_COM[68] = (byte)chars[0];
+        COM_PORT.TX_DATA_COM[69] = (byte)chars[1];
+        COM_PORT.TX_DATA_COM[70] = (byte)chars[2];
+        COM_PORT.TX_DATA_COM[71] = (byte)chars[3];
 
-        COM_PORT.TX_DATA_COM[72] = (byte)array2[4];
-        COM_PORT.TX_DATA_COM[73] = (byte)array2[5];
-        COM_PORT.TX_DATA_COM[74] = (byte)array2[6];
-        COM_PORT.TX_DATA_COM[75] = (byte)array2[7];
+        COM_PORT.TX_DATA_COM[72] = (byte)chars[4];
+        COM_PORT.TX_DATA_COM[73] = (byte)chars[5];
+        COM_PORT.TX_DATA_COM[74] = (byte)chars[6];
+        COM_PORT.TX_DATA_COM[75] = (byte)chars[7];
 
-        COM_PORT.TX_DATA_COM[76] = (byte)array2[8];
-        COM_PORT.TX_DATA_COM[77] = (byte)array2[9];
-        COM_PORT.TX_DATA_COM[78] = (byte)array2[10];
-        COM_PORT.TX_DATA_COM[79] = (byte)array2[11];
+        COM_PORT.TX_DATA_COM[76] = (byte)chars[8];
+        COM_PORT.TX_DATA_COM[77] = (byte)chars[9];
+        COM_PORT.TX_DATA_COM[78] = (byte)chars[10];
+        COM_PORT.TX_DATA_COM[79] = (byte)chars[11];
 
-        COM_PORT.TX_DATA_COM[80] = (byte)array2[12];
-        COM_PORT.TX_DATA_COM[81] = (byte)array2[13];
-        COM_PORT.TX_DATA_COM[82] = (byte)array2[14];
-        COM_PORT.TX_DATA_COM[83] = (byte)array2[15];
+        COM_PORT.TX_DATA_COM[80] = (byte)chars[12];
+        COM_PORT.TX_DATA_COM[81] = (byte)chars[13];
+        COM_PORT.TX_DATA_COM[82] = (byte)chars[14];
+        COM_PORT.TX_DATA_COM[83] = (byte)chars[15];
 
-        COM_PORT.TX_DATA_COM[84] = (byte)array2[16];
-        COM_PORT.TX_DATA_COM[85] = (byte)array2[17];
-        COM_PORT.TX_DATA_COM[86] = (byte)array2[18];
-        COM_PORT.TX_DATA_COM[87] = (byte)array2[19];
+        COM_PORT.TX_DATA_COM[84] = (byte)chars[16];
+        COM_PORT.TX_DATA_COM[85] = (byte)chars[17];
+        COM_PORT.TX_DATA_COM[86] = (byte)chars[18];
+        COM_PORT.TX_DATA_COM[87] = (byte)chars[19];
 
-        COM_PORT.TX_DATA_COM[88] = (byte)array2[20];
-        COM_PORT.TX_DATA_COM[89] = (byte)array2[21];
-        COM_PORT.TX_DATA_COM[90] = (byte)array2[22];
-        COM_PORT.TX_DATA_COM[91] = (byte)array2[23];
+        COM_PORT.TX_DATA_COM[88] = (byte)chars[20];
+        COM_PORT.TX_DATA_COM[89] = (byte)chars[21];
+        COM_PORT.TX_DATA_COM[90] = (byte)chars[22];
+        COM_PORT.TX_DATA_COM[91] = (byte)chars[23];
 
 
         // The Wi-Fi name takes a fixed 20 bytes, 92..111, and needs at least 20 characters.
-        array2 = COM_PORT.WIFI_NAME.ToCharArray();
-        COM_PORT.TX_DATA_COM[92] = (byte)array2[0];
-        COM_PORT.TX_DATA_COM[93] = (byte)array2[1];
-        COM_PORT.TX_DATA_COM[94] = (byte)array2[2];
-        COM_PORT.TX_DATA_COM[95] = (byte)array2[3];
+        chars = COM_PORT.WIFI_NAME.ToCharArray();
+        COM_PORT.TX_DATA_COM[92] = (byte)chars[0];
+        COM_PORT.TX_DATA_COM[93] = (byte)chars[1];
+        COM_PORT.TX_DATA_COM[94] = (byte)chars[2];
+        COM_PORT.TX_DATA_COM[95] = (byte)chars[3];
 
-        COM_PORT.TX_DATA_COM[96] = (byte)array2[4];
-        COM_PORT.TX_DATA_COM[97] = (byte)array2[5];
-        COM_PORT.TX_DATA_COM[98] = (byte)array2[6];
-        COM_PORT.TX_DATA_COM[99] = (byte)array2[7];
+        COM_PORT.TX_DATA_COM[96] = (byte)chars[4];
+        COM_PORT.TX_DATA_COM[97] = (byte)chars[5];
+        COM_PORT.TX_DATA_COM[98] = (byte)chars[6];
+        COM_PORT.TX_DATA_COM[99] = (byte)chars[7];
 
-        COM_PORT.TX_DATA_COM[100] = (byte)array2[8];
-        COM_PORT.TX_DATA_COM[101] = (byte)array2[9];
-        COM_PORT.TX_DATA_COM[102] = (byte)array2[10];
-        COM_PORT.TX_DATA_COM[103] = (byte)array2[11];
+        COM_PORT.TX_DATA_COM[100] = (byte)chars[8];
+        COM_PORT.TX_DATA_COM[101] = (byte)chars[9];
+        COM_PORT.TX_DATA_COM[102] = (byte)chars[10];
+        COM_PORT.TX_DATA_COM[103] = (byte)chars[11];
 
-        COM_PORT.TX_DATA_COM[104] = (byte)array2[12];
-        COM_PORT.TX_DATA_COM[105] = (byte)array2[13];
-        COM_PORT.TX_DATA_COM[106] = (byte)array2[14];
-        COM_PORT.TX_DATA_COM[107] = (byte)array2[15];
+        COM_PORT.TX_DATA_COM[104] = (byte)chars[12];
+        COM_PORT.TX_DATA_COM[105] = (byte)chars[13];
+        COM_PORT.TX_DATA_COM[106] = (byte)chars[14];
+        COM_PORT.TX_DATA_COM[107] = (byte)chars[15];
 
-        COM_PORT.TX_DATA_COM[108] = (byte)array2[16];
-        COM_PORT.TX_DATA_COM[109] = (byte)array2[17];
-        COM_PORT.TX_DATA_COM[110] = (byte)array2[18];
-        COM_PORT.TX_DATA_COM[111] = (byte)array2[19];
+        COM_PORT.TX_DATA_COM[108] = (byte)chars[16];
+        COM_PORT.TX_DATA_COM[109] = (byte)chars[17];
+        COM_PORT.TX_DATA_COM[110] = (byte)chars[18];
+        COM_PORT.TX_DATA_COM[111] = (byte)chars[19];
 
 
         // The Wi-Fi password takes a fixed 12 bytes, 112..123, and needs at least 12 characters.
-        array2 = COM_PORT.WIFI_PASSWORD.ToCharArray();
-        COM_PORT.TX_DATA_COM[112] = (byte)array2[0];
-        COM_PORT.TX_DATA_COM[113] = (byte)array2[1];
-        COM_PORT.TX_DATA_COM[114] = (byte)array2[2];
-        COM_PORT.TX_DATA_COM[115] = (byte)array2[3];
+        chars = COM_PORT.WIFI_PASSWORD.ToCharArray();
+        COM_PORT.TX_DATA_COM[112] = (byte)chars[0];
+        COM_PORT.TX_DATA_COM[113] = (byte)chars[1];
+        COM_PORT.TX_DATA_COM[114] = (byte)chars[2];
+        COM_PORT.TX_DATA_COM[115] = (byte)chars[3];
 
-        COM_PORT.TX_DATA_COM[116] = (byte)array2[4];
-        COM_PORT.TX_DATA_COM[117] = (byte)array2[5];
-        COM_PORT.TX_DATA_COM[118] = (byte)array2[6];
-        COM_PORT.TX_DATA_COM[119] = (byte)array2[7];
+        COM_PORT.TX_DATA_COM[116] = (byte)chars[4];
+        COM_PORT.TX_DATA_COM[117] = (byte)chars[5];
+        COM_PORT.TX_DATA_COM[118] = (byte)chars[6];
+        COM_PORT.TX_DATA_COM[119] = (byte)chars[7];
 
-        COM_PORT.TX_DATA_COM[120] = (byte)array2[8];
-        COM_PORT.TX_DATA_COM[121] = (byte)array2[9];
-        COM_PORT.TX_DATA_COM[122] = (byte)array2[10];
-        COM_PORT.TX_DATA_COM[123] = (byte)array2[11];
+        COM_PORT.TX_DATA_COM[120] = (byte)chars[8];
+        COM_PORT.TX_DATA_COM[121] = (byte)chars[9];
+        COM_PORT.TX_DATA_COM[122] = (byte)chars[10];
+        COM_PORT.TX_DATA_COM[123] = (byte)chars[11];
 
 
         // The checksum covers bytes 0 to 123 only, so any field added to the frame must sit below
         // index 124 to be protected. It is the Modbus CRC-16: start value 0xFFFF and reflected
         // polynomial 0xA001.
-        ushort num2 = CRC16(COM_PORT.TX_DATA_COM, 124);
+        ushort crc = CRC16(COM_PORT.TX_DATA_COM, 124);
 
         // The CRC is stored low byte first, as Modbus sends it. For example, a CRC of 0x1234 gives
         // byte 124 = 0x34 and byte 125 = 0x12. Bytes 126 and 127 are sent as zero.
-        COM_PORT.TX_DATA_COM[124] = (byte)num2;
-        COM_PORT.TX_DATA_COM[125] = (byte)(num2 >> 8);
+        COM_PORT.TX_DATA_COM[124] = (byte)crc;
+        COM_PORT.TX_DATA_COM[125] = (byte)(crc >> 8);
         COM_PORT.TX_DATA_COM[126] = 0;
         COM_PORT.TX_DATA_COM[127] = 0;
 
@@ -460,7 +460,7 @@ public class Settings_Control : MonoBehaviour
 
         for (int i = 0; i < len; i++)
         {
-            crc ^= (byte)(pDataBytes[i]);
+            crc ^= pDataBytes[i];
             for (int j = 0; j < 8; j++)
             {
                 if ((crc & 0x01) == 0x01)
