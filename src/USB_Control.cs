@@ -160,9 +160,9 @@ public class USB_Control : MonoBehaviour
         PERIOD_SP = (RX_DATA_COM[24] + (RX_DATA_COM[25] << 8) + (RX_DATA_COM[26] << 16) + (RX_DATA_COM[27] << 24)).ToString();
         // MAC octets are taken every fourth byte starting at 28, so each octet sits in its own
         // 32-bit slot.
-        MAC = (RX_DATA_COM[28].ToString() + "." + RX_DATA_COM[32].ToString() + "." + RX_DATA_COM[36].ToString() + "." + RX_DATA_COM[40].ToString() + "." + RX_DATA_COM[44].ToString() + "." + RX_DATA_COM[48].ToString()).ToString();
+        MAC = RX_DATA_COM[28].ToString() + "." + RX_DATA_COM[32].ToString() + "." + RX_DATA_COM[36].ToString() + "." + RX_DATA_COM[40].ToString() + "." + RX_DATA_COM[44].ToString() + "." + RX_DATA_COM[48].ToString();
         ID = RX_DATA_COM[48].ToString();
-        REV = (RX_DATA_COM[52].ToString() + "." + RX_DATA_COM[56].ToString() + "." + RX_DATA_COM[60].ToString() + "." + RX_DATA_COM[64].ToString()).ToString();
+        REV = RX_DATA_COM[52].ToString() + "." + RX_DATA_COM[56].ToString() + "." + RX_DATA_COM[60].ToString() + "." + RX_DATA_COM[64].ToString();
         // Fixed-width ASCII fields keep any padding bytes from the device; trailing zero bytes
         // stay in the string.
         Name_Device = Encoding.ASCII.GetString(RX_DATA_COM, 68, 24);
@@ -386,8 +386,8 @@ public class USB_Control : MonoBehaviour
             Array.Clear(RX_DATA_COM, 0, RX_DATA_COM.Length);
 
             //COLLECT_REQ_FROM_STATIC_TABLE
-            TX_DATA_COM[0] = (byte)ARRAY_REQ[i].ADR;
-            TX_DATA_COM[1] = (byte)ARRAY_REQ[i].FC;
+            TX_DATA_COM[0] = ARRAY_REQ[i].ADR;
+            TX_DATA_COM[1] = ARRAY_REQ[i].FC;
             TX_DATA_COM[2] = (byte)((ARRAY_REQ[i].ADR_FIRST_REG));
             TX_DATA_COM[3] = (byte)((ARRAY_REQ[i].ADR_FIRST_REG) >> 8);
             TX_DATA_COM[4] = (byte)(ARRAY_REQ[i].NUMBER_REG);
@@ -538,13 +538,13 @@ public class USB_Control : MonoBehaviour
             REQ_TABLE_EMPTY = false;
         }
         int cntr = 0;
-        // Waits about 150 ms a round, for up to MAX_REQ+1 rounds (about 15 s), until every record
+        // Waits about 150 ms a round, for up to 101 rounds (about 15 s), until every record
         // is buffered.
         while (stream_COM.BytesToRead < (COUNT_REQ * 16))
         {
             Thread.Sleep(150);
 
-            if (cntr > MAX_REQ)
+            if (cntr > 100)
             {
                 
                 Stream_Busy = false;
@@ -578,8 +578,8 @@ public class USB_Control : MonoBehaviour
             ARRAY_REQ[i].SET_ATTEMPT = ((RX_DATA_COM[i * 16 + 7]) << 8) + RX_DATA_COM[i * 16 + 6];
             ARRAY_REQ[i].SET_TIMEOUT = ((RX_DATA_COM[i * 16 + 9]) << 8) + RX_DATA_COM[i * 16 + 8];
             ARRAY_REQ[i].STATE = ((RX_DATA_COM[i * 16 + 11]) << 8) + RX_DATA_COM[i * 16 + 10];
-            ARRAY_REQ[i].CONNECT = (byte)(RX_DATA_COM[i * 16 + 12]);
-            ARRAY_REQ[i].ENABLE = (byte)(RX_DATA_COM[i * 16 + 13]);
+            ARRAY_REQ[i].CONNECT = RX_DATA_COM[i * 16 + 12];
+            ARRAY_REQ[i].ENABLE = RX_DATA_COM[i * 16 + 13];
             ARRAY_REQ[i].CLEAR_BUFF = ((RX_DATA_COM[i * 16 + 15]) << 8) + RX_DATA_COM[i * 16 + 14];
             ARRAY_REQ[i].REGS = new List<int>(new int[ARRAY_REQ[i].NUMBER_REG]);
         }
@@ -834,7 +834,7 @@ public class USB_Control : MonoBehaviour
             }
             try
             {
-                stream_COM.Read(RX_DATA_COM, 0, MAX_REQ);
+                stream_COM.Read(RX_DATA_COM, 0, 100);
             }
             catch
             {
@@ -866,8 +866,6 @@ public class USB_Control : MonoBehaviour
 
             if (COUNT_REQ != 0)
             {
-                string REQ_ACTIVE;
-                REQ_ACTIVE = Encoding.ASCII.GetString(RX_DATA_COM, 0, 10);
                 // Byte 7 holds the active request number counted from 1; 0 or anything outside the
                 // table is ignored, so byte 7 = 3 updates entry 2.
                 int active_index = RX_DATA_COM[7] - 1;
@@ -915,7 +913,7 @@ public class USB_Control : MonoBehaviour
 
 
                 // A missing reply only skips this round; the link itself is kept.
-                if (i > MAX_REQ)
+                if (i > 100)
                 {
                     Stream_Busy = false;
                     return;
@@ -1045,7 +1043,7 @@ public class USB_Control : MonoBehaviour
                 await Task.Delay(1);
 
 
-                if (i > MAX_REQ)
+                if (i > 100)
                 {
                     Stream_Busy = false;
                     return;
