@@ -340,7 +340,7 @@ public class ScrollView_Control : MonoBehaviour
             if (INPUTFIELD_COUNT_REG.text == "" || DROPDOWN_FC.value == 0)
                 break;
 
-            if (!int.TryParse(INPUTFIELD_COUNT_REG.text.ToString(), out COUNT_REG))
+            if (!int.TryParse(INPUTFIELD_COUNT_REG.text, out COUNT_REG))
                 break;
 
 
@@ -402,9 +402,9 @@ public class ScrollView_Control : MonoBehaviour
     /// Loads saved settings into a row, reversing the mappings that CHECK_TABLE_REQ uses. A value
     /// outside the known sets leaves that dropdown unchanged.
     /// </summary>
-    public void ADD_REQ_DATA(int NUMBER_REQ, int ADR, int FC, int ADR_F_REG, int COUNT_REG, int COUNT_ATTEMPT, int TIMEOUT, int ACTION_CONNECT)
+    public void ADD_REQ_DATA(int i, int ADR, int FC, int ADR_F_REG, int COUNT_REG, int COUNT_ATTEMPT, int TIMEOUT, int ACTION_CONNECT)
     {
-        GameObject REQ = content.transform.GetChild(NUMBER_REQ).gameObject;
+        GameObject REQ = content.transform.GetChild(i).gameObject;
 
         InputField INPUTFIELD_ADR_REQ = REQ.transform.Find("ADR").gameObject.transform.Find("INPUTFIELD_ADR_REQ").GetComponent<InputField>();
         INPUTFIELD_ADR_REQ.text = ADR.ToString();
@@ -515,15 +515,13 @@ public class ScrollView_Control : MonoBehaviour
 
     public void onClick_Delete_REQ(Text number_text)
     {
-        int number = 0;
-        number = int.Parse(number_text.text) - 1;
+        int number = int.Parse(number_text.text) - 1;
         DELETE_REQ(number);
     }
 
     public void onClick_Up_REQ(Text number_text)
     {
-        int number = 0;
-        number = int.Parse(number_text.text) - 1;
+        int number = int.Parse(number_text.text) - 1;
         GameObject DATA = content.transform.GetChild(number).gameObject;
         int child_number = DATA.transform.GetSiblingIndex();
         if (child_number == 0)
@@ -534,8 +532,7 @@ public class ScrollView_Control : MonoBehaviour
     public void onClick_Down_REQ(Text number_text)
     {
         childCount = content.transform.childCount;
-        int number = 0;
-        number = int.Parse(number_text.text) - 1;
+        int number = int.Parse(number_text.text) - 1;
         GameObject DATA = content.transform.GetChild(number).gameObject;
         int child_number = DATA.transform.GetSiblingIndex();
         // GetChild would already have thrown for an index at childCount, so this guard never
